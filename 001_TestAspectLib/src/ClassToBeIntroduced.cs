@@ -1,0 +1,4 @@
+namespace TestAspectLib
+{
+    public class ClassToBeIntroduced { }
+}

@@ -1,0 +1,269 @@
+using System;
+using System.Xml;
+using System.Xml.XPath;
+using System.Reflection;
+using System.Collections;
+using Rail;
+using Rail.Utils;
+using Rail.Reflect;
+using Rail.MSIL;
+using MethodBody = Rail.MSIL.MethodBody;
+
+namespace Ilml.Adapters {
+	/// <summary>
+	/// Summary description for MethodAdapter.
+	/// </summary>
+	internal class MethodAdapter : XmlAdapter {
+		#region Singleton
+		static readonly public MethodAdapter Instance = new MethodAdapter ();
+		private MethodAdapter () : base ("Method") {
+			m_methods = new Hashtable ();
+		}
+		#endregion
+
+		#region Data Members
+		private IDictionary m_methods;
+		#endregion
+
+		#region Persistence Methods
+		public void ToXml (RMethodDef m, XmlWriter writer) {
+			writer.WriteStartElement (TagName, "");
+			writer.WriteAttributeString ("name", "", m.Name);
+			writer.WriteAttributeString ("signature", "", Utils.GetSignature (m));
+			writer.WriteAttributeString ("returnType", "", 
+				Utils.GetFullyQualifiedName (m.ReturnType.ReturnType));
+			// CallingConventions
+			bool bTrue = ((int)m.CallingConventions &0x0001) == 0x0001;
+			writer.WriteAttributeString ("isStandard", "", bTrue.ToString());
+			bTrue = ((int)m.CallingConventions &0x0002) == 0x0002;
+			writer.WriteAttributeString ("isVarArgs", "", bTrue.ToString());
+			bTrue = ((int)m.CallingConventions &0x0003) == 0x0003;
+			writer.WriteAttributeString ("isAny", "", bTrue.ToString());
+			bTrue = ((int)m.CallingConventions &0x0020) == 0x0020;
+			writer.WriteAttributeString ("isHasThis", "", bTrue.ToString());
+			bTrue = ((int)m.CallingConventions &0x0040) == 0x0040;
+			writer.WriteAttributeString ("isExplicitThis", "", bTrue.ToString());
+			// Attributes
+			int iMASK = (int)m.Attributes &0x0007;
+			bTrue = iMASK == 0x0000;
+			writer.WriteAttributeString ("isPrivateScope", "", bTrue.ToString());
+			bTrue = iMASK == 0x0001;
+			writer.WriteAttributeString ("isPrivate", "", bTrue.ToString());
+			bTrue = iMASK == 0x0002;
+			writer.WriteAttributeString ("isFamANDAssem", "", bTrue.ToString());
+			bTrue = iMASK == 0x0003;
+			writer.WriteAttributeString ("isAssembly", "", bTrue.ToString());
+			bTrue = iMASK == 0x0004;
+			writer.WriteAttributeString ("isFamily", "", bTrue.ToString());
+			bTrue = iMASK == 0x0005;
+			writer.WriteAttributeString ("isFamORAssem", "", bTrue.ToString());
+			bTrue = iMASK == 0x0006;
+			writer.WriteAttributeString ("isPublic", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x0010) == 0x0010;
+			writer.WriteAttributeString ("isStatic", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x0020) == 0x0020;
+			writer.WriteAttributeString ("isFinal", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x0040) == 0x0040;
+			writer.WriteAttributeString ("isVirtual", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x0080) == 0x0080;
+			writer.WriteAttributeString ("isHideBySig", "", bTrue.ToString());
+			iMASK = (int)m.Attributes &0x0100;
+			bTrue = iMASK == 0x0000;
+			writer.WriteAttributeString ("isReuseSlot", "", bTrue.ToString());
+			bTrue = iMASK == 0x0100;
+			writer.WriteAttributeString ("isNewSlot", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x0400) == 0x0400;
+			writer.WriteAttributeString ("isAbstract", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x0800) == 0x0800;
+			writer.WriteAttributeString ("isSpecialName", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x2000) == 0x2000;
+			writer.WriteAttributeString ("isPinvokeImpl", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x0008) == 0x0008;
+			writer.WriteAttributeString ("isUnmanagedExport", "", bTrue.ToString());
+			bTrue = ((int)m.Attributes &0x1000) == 0x1000;
+			writer.WriteAttributeString ("isRTSpecialName", "", bTrue.ToString());
+			iMASK = (int)m.Attributes &0xD000;
+			bTrue = iMASK == 0x4000;
+			writer.WriteAttributeString ("isHasSecurity", "", bTrue.ToString());
+			bTrue = iMASK == 0x8000;
+			writer.WriteAttributeString ("isRequireSecObject", "", bTrue.ToString());
+			// MethodImplementationFlags
+			iMASK = (int)m.MethodImplementationFlags &0x0003;
+			bTrue = iMASK == 0x0000;
+			writer.WriteAttributeString ("isIL", "", bTrue.ToString());
+			bTrue = iMASK == 0x0001;
+			writer.WriteAttributeString ("isNative", "", bTrue.ToString());
+			bTrue = iMASK == 0x0002;
+			writer.WriteAttributeString ("isOPTIL", "", bTrue.ToString());
+			bTrue = iMASK == 0x0003;
+			writer.WriteAttributeString ("isRuntime", "", bTrue.ToString());
+			iMASK = (int)m.MethodImplementationFlags &0x0004;
+			bTrue = iMASK == 0x0004;
+			writer.WriteAttributeString ("isUnmanaged", "", bTrue.ToString());
+			bTrue = iMASK == 0x0000;
+			writer.WriteAttributeString ("isManaged", "", bTrue.ToString());
+			bTrue = ((int)m.MethodImplementationFlags &0x0010) == 0x0010;
+			writer.WriteAttributeString ("isForwardRef", "", bTrue.ToString());
+			bTrue = ((int)m.MethodImplementationFlags &0x0080) == 0x0080;
+			writer.WriteAttributeString ("isPreserveSig", "", bTrue.ToString());
+			bTrue = ((int)m.MethodImplementationFlags &0x1000) == 0x1000;
+			writer.WriteAttributeString ("isInternalCall", "", bTrue.ToString());
+			bTrue = ((int)m.MethodImplementationFlags &0x0020) == 0x0020;
+			writer.WriteAttributeString ("isSynchronized", "", bTrue.ToString());
+			bTrue = ((int)m.MethodImplementationFlags &0x0008) == 0x0008;
+			writer.WriteAttributeString ("isNoInlining", "", bTrue.ToString());
+			// CustomAttributes
+			foreach (RCustomAttrib custom in m.GetCustomAttributes (false)) {
+				AttributeAdapter.Instance.ToXml (custom, writer);
+			}
+			// ReturnType
+			ReturnTypeAdapter.Instance.ToXml (m.ReturnType, writer);
+			// Parameters
+			foreach (RParameter p in m.GetParameters ()) {
+				ParameterAdapter.Instance.ToXml (p, writer);
+			}
+			// PInvokeInfo
+			if (m.IsPInvoke) PInvokeAdapter.Instance.ToXml (m.PInvokeInfo, writer);
+			// MethodBody
+			if (m.MethodBody != null && m.MethodBody.Code != null) {
+				// Locals
+				for (int i = 0; i < m.MethodBody.LocalVarsCount; i++) {
+					LocalAdapter.Instance.ToXml (m.MethodBody.GetLocalVar (i), i, writer);
+				}
+				CodeTree t = new CodeTreeReflect (m.MethodBody);
+				for (CodeNode n = t.Root; n != null; n = n.Next) {
+					if (n is CodeNodeInstruction) {
+						InstructionAdapter.Instance.ToXml ((CodeNodeInstruction)n, writer);
+					} else if (n is CodeNodeException) {
+						ExceptionAdapter.Instance.ToXml ((CodeNodeException)n, writer);
+					}
+				}
+			}
+			writer.WriteEndElement ();
+		}
+		
+		public void FromXml (RTypeDef t, XPathNavigator nav) {
+			if (m_methods.Contains (Utils.GetSignature (nav))) return;
+			// Process Attributes
+			MethodAttributes attrs = (MethodAttributes)0;
+			if (Utils.IsAttributeTrue (nav, "isPrivate")) attrs |= MethodAttributes.Private;
+			if (Utils.IsAttributeTrue (nav, "isFamANDAssem")) attrs |= MethodAttributes.FamANDAssem;
+			if (Utils.IsAttributeTrue (nav, "isAssembly")) attrs |= MethodAttributes.Assembly;
+			if (Utils.IsAttributeTrue (nav, "isFamily")) attrs |= MethodAttributes.Family;
+			if (Utils.IsAttributeTrue (nav, "isFamORAssem")) attrs |= MethodAttributes.FamORAssem;
+			if (Utils.IsAttributeTrue (nav, "isPublic")) attrs |= MethodAttributes.Public;
+			if (Utils.IsAttributeTrue (nav, "isStatic")) attrs |= MethodAttributes.Static;
+			if (Utils.IsAttributeTrue (nav, "isFinal")) attrs |= MethodAttributes.Final;
+			if (Utils.IsAttributeTrue (nav, "isVirtual")) attrs |= MethodAttributes.Virtual;
+			if (Utils.IsAttributeTrue (nav, "isHideBySig")) attrs |= MethodAttributes.HideBySig;
+			if (Utils.IsAttributeTrue (nav, "isNewSlot")) attrs |= MethodAttributes.NewSlot;
+			if (Utils.IsAttributeTrue (nav, "isAbstract")) attrs |= MethodAttributes.Abstract;
+			if (Utils.IsAttributeTrue (nav, "isSpecialName")) attrs |= MethodAttributes.SpecialName;
+			if (Utils.IsAttributeTrue (nav, "isPinvokeImpl")) attrs |= MethodAttributes.PinvokeImpl;
+			if (Utils.IsAttributeTrue (nav, "isUnmanagedExport")) attrs |= MethodAttributes.UnmanagedExport;
+			if (Utils.IsAttributeTrue (nav, "isRTSpecialName")) attrs |= MethodAttributes.RTSpecialName;
+			if (Utils.IsAttributeTrue (nav, "isHasSecurity")) attrs |= MethodAttributes.HasSecurity;
+			if (Utils.IsAttributeTrue (nav, "isRequireSecObject")) attrs |= MethodAttributes.RequireSecObject;
+			// Define Method
+			RMethodDef m = t.DefineMethod (nav.GetAttribute ("name", ""), 
+				TypeAdapter.Instance.GetType (nav.GetAttribute ("returnType", "")),
+				ParameterAdapter.Instance.FromXml (nav.Select (ParameterAdapter.Instance.TagName)),
+				attrs);
+			// CallingConventions
+			CallingConventions conventions = (CallingConventions)0;
+			if (Utils.IsAttributeTrue (nav, "isStandard")) conventions |= CallingConventions.Standard;
+			if (Utils.IsAttributeTrue (nav, "isVarArgs")) conventions |= CallingConventions.VarArgs;
+			if (Utils.IsAttributeTrue (nav, "isAny")) conventions |= CallingConventions.Any;
+			if (Utils.IsAttributeTrue (nav, "isHasThis")) conventions |= CallingConventions.HasThis;
+			if (Utils.IsAttributeTrue (nav, "isExplicitThis")) conventions |= CallingConventions.ExplicitThis;
+			m.CallingConventions = conventions;
+			// MethodImplementationFlags
+			MethodImplAttributes impl = (MethodImplAttributes)0;
+			if (Utils.IsAttributeTrue (nav, "isNative")) impl |= MethodImplAttributes.Native;
+			if (Utils.IsAttributeTrue (nav, "isOPTIL")) impl |= MethodImplAttributes.OPTIL;
+			if (Utils.IsAttributeTrue (nav, "isRuntime")) impl |= MethodImplAttributes.Runtime;
+			if (Utils.IsAttributeTrue (nav, "isUnmanaged")) impl |= MethodImplAttributes.Unmanaged;
+			if (Utils.IsAttributeTrue (nav, "isForwardRef")) impl |= MethodImplAttributes.ForwardRef;
+			if (Utils.IsAttributeTrue (nav, "isPreserveSig")) impl |= MethodImplAttributes.PreserveSig;
+			if (Utils.IsAttributeTrue (nav, "isInternalCall")) impl |= MethodImplAttributes.InternalCall;
+			if (Utils.IsAttributeTrue (nav, "isSynchronized")) impl |= MethodImplAttributes.Synchronized;
+			if (Utils.IsAttributeTrue (nav, "isNoInlining")) impl |= MethodImplAttributes.NoInlining;
+			m.MethodImplementationFlags = impl;
+			// Mark Cache
+			m_methods.Add (Utils.GetSignature (nav), m);
+			// CustomAttributes
+			XPathNodeIterator i = nav.Select (AttributeAdapter.Instance.TagName);
+			while (i.MoveNext ()) {
+				AttributeAdapter.Instance.FromXml (m, i.Current);
+			}
+			// ReturnType
+			i = nav.Select (ReturnTypeAdapter.Instance.TagName);
+			while (i.MoveNext ()) {
+				ReturnTypeAdapter.Instance.FromXml (m, i.Current);
+			}
+			// PInvokeInfo
+			i = nav.Select(PInvokeAdapter.Instance.TagName);
+			while (i.MoveNext ()) {
+				PInvokeAdapter.Instance.FromXml (m, i.Current);
+			}
+			// Method Body
+			int bodySize = nav.Select (InstructionAdapter.Instance.TagName).Count;
+			if (bodySize > 0) {
+				CodeTree t2 = new CodeTreeXml (nav);
+				MethodBody body = m.DefineMethodBody ();
+				// Locals
+				i = nav.Select (LocalAdapter.Instance.TagName);
+				while (i.MoveNext ()) {
+					LocalAdapter.Instance.FromXml (body, i.Current);
+				}
+				for (CodeNode c = t2.Root; c != null; c = c.Next) {
+					if (c is CodeNodeInstruction) {
+						InstructionAdapter.Instance.FromXml (body, (CodeNodeInstruction)c);
+					} else if (c is CodeNodeException) {
+						ExceptionAdapter.Instance.FromXml (body, (CodeNodeException)c);
+					}
+				}
+			}
+		}
+		#endregion
+
+		#region Data Access Object
+		public RMethod GetMethod (string signature) {
+			RMethod m = null;
+			// Check Cache
+			m = (RMethod)m_methods [signature];
+			// Read From Type
+			if (m == null) {
+				RType t = TypeAdapter.Instance.GetType (Utils.GetMemberTypeInSigOrDef (signature));
+				foreach (RMethod method in t.GetMethods ()) {
+					if (Utils.GetSignature(method) == signature) {
+						m = method;
+						break;
+					}
+				}
+				// Mark Cache
+				if (m != null) m_methods [signature] = m;
+			}
+			// Read From Xml
+			if (m == null) {
+				XPathNodeIterator i = AssemblyAdapter.Instance.Navigator.Select (
+					String.Format ("//Method[@signature={0}]", 
+					QuoteXPathLiteral (signature)));
+				while (i.MoveNext ()) {
+					RTypeDef t = (RTypeDef)TypeAdapter.Instance.GetType (Utils.GetParentFullName (i.Current));
+					FromXml (t, i.Current);
+					m = (RMethod)m_methods [signature];
+				}
+			}
+			return m;
+		}
+
+		private static string QuoteXPathLiteral (string s) {
+			if (s == null) return "''";
+			if (s.IndexOf ('\'') < 0) return "'" + s + "'";
+			if (s.IndexOf ('"') < 0) return "\"" + s + "\"";
+			return "concat('" + s.Replace ("'", "', \"'\", '") + "')";
+		}
+		#endregion
+	}
+}

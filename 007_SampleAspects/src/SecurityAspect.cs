@@ -1,0 +1,16 @@
+using System;
+using SampleApp.Logic;
+using SampleApp.DomainModel;
+using AspectWeaver.Aspects;
+
+namespace SampleAspects
+{
+    public class SecurityAspect : Aspect
+    {
+        [InlineAtStart("//Type[@fullName = 'SampleApp.Logic.Account']/Method[@name = 'Login']")]
+        public void CodeForAdditionalSecurityCheckForAccoutLogin()
+        {
+            Console.Write("Checked addtional security for account login ok!\n");
+        }
+    }
+}
