@@ -1,6 +1,5 @@
 using System;
 using SampleApp.Logic;
-using SampleApp.DomainModel;
 using AspectWeaver.Aspects;
 
 namespace SampleAspects

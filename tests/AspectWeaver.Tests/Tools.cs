@@ -1,0 +1,42 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+// The Ilml adapters are singletons: what assembles or weaves runs one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AspectWeaver.Tests
+{
+    internal static class Tools
+    {
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+
+        public static string Bin(string project, string file)
+        {
+            return Path.Combine(Root, "artifacts", "bin", project, "debug", file);
+        }
+
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "aspectweaver-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        // Runs a built program as `dotnet program.dll args` in workDir, with no input; returns what it prints.
+        public static string Run(string workDir, string program, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = workDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            info.ArgumentList.Add(program);
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            using (Process process = Process.Start(info))
+            {
+                process.StandardInput.Close();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
