@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Xml;
+using Ilml;
 
 // The Ilml adapters are singletons: what assembles or weaves runs one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -37,6 +41,35 @@ namespace AspectWeaver.Tests
                 process.WaitForExit();
                 return output;
             }
+        }
+
+        public static Type LoadType(string assemblyPath, string typeName)
+        {
+            return new AssemblyLoadContext(null, true).LoadFromAssemblyPath(assemblyPath).GetType(typeName, true);
+        }
+
+        // Calls a method of a new instance of the type; returns what it printed, then what it returned.
+        public static string Invoke(Type type, string method, params object[] args)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                object result = type.GetMethod(method).Invoke(Activator.CreateInstance(type), args);
+                return output.ToString() + result;
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        public static XmlDocument Disassemble(string assemblyPath)
+        {
+            XmlDocument ilml = new XmlDocument();
+            ilml.Load(IlmlParserFactory.GetParser().Disassemble(new FileInfo(assemblyPath)));
+            return ilml;
         }
     }
 }

@@ -22,12 +22,19 @@ namespace Ilml.Adapters {
 		#endregion
 
 		#region Data Members
+		public const string ConstructorTagName = "Constructor";
 		private IDictionary m_methods;
+		#endregion
+
+		#region Properties
+		public IDictionary Methods {
+			get { return m_methods; }
+		}
 		#endregion
 
 		#region Persistence Methods
 		public void ToXml (RMethodDef m, XmlWriter writer) {
-			writer.WriteStartElement (TagName, "");
+			writer.WriteStartElement (m.IsConstructor ? ConstructorTagName : TagName, "");
 			writer.WriteAttributeString ("name", "", m.Name);
 			writer.WriteAttributeString ("signature", "", Utils.GetSignature (m));
 			writer.WriteAttributeString ("returnType", "", 
@@ -247,7 +254,7 @@ namespace Ilml.Adapters {
 			// Read From Xml
 			if (m == null) {
 				XPathNodeIterator i = AssemblyAdapter.Instance.Navigator.Select (
-					String.Format ("//Method[@signature={0}]", 
+					String.Format ("//Method[@signature={0}] | //Constructor[@signature={0}]", 
 					QuoteXPathLiteral (signature)));
 				while (i.MoveNext ()) {
 					RTypeDef t = (RTypeDef)TypeAdapter.Instance.GetType (Utils.GetParentFullName (i.Current));
@@ -258,7 +265,27 @@ namespace Ilml.Adapters {
 			return m;
 		}
 
-		private static string QuoteXPathLiteral (string s) {
+		/// <summary>
+		/// A method that the ILML may not define: outside the assembly, it is a reference built from the signature.
+		/// </summary>
+		public RMethod GetMethod (string signature, bool hasThis) {
+			RMethod m = GetMethod (signature);
+			if (m == null) {
+				string[] types = Utils.GetParameterTypesInSig (signature);
+				RType[] parameters = new RType [types.Length];
+				for (int k = 0; k < types.Length; k++) {
+					parameters [k] = TypeAdapter.Instance.GetType (types [k]);
+				}
+				m = TypeAdapter.Instance.GetType (Utils.GetMemberTypeInSigOrDef (signature)).GetMethodReference (
+					Utils.GetMemberNameInSig (signature), TypeAdapter.Instance.GetType (Utils.GetReturnTypeInSig (signature)),
+					parameters, hasThis);
+				// Mark Cache
+				m_methods [signature] = m;
+			}
+			return m;
+		}
+
+		internal static string QuoteXPathLiteral (string s) {
 			if (s == null) return "''";
 			if (s.IndexOf ('\'') < 0) return "'" + s + "'";
 			if (s.IndexOf ('"') < 0) return "\"" + s + "\"";

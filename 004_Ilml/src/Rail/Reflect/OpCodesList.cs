@@ -1,3 +1,4 @@
+using System;
 using System.Reflection.Emit;
 
 namespace Rail.Reflect
@@ -231,6 +232,19 @@ namespace Rail.Reflect
             TwoByteCode[26] = OpCodes.Rethrow;
             TwoByteCode[28] = OpCodes.Sizeof;
             TwoByteCode[29] = OpCodes.Refanytype;
+        }
+
+        public static OpCode GetOpCode(string name)
+        {
+            foreach (OpCode[] table in new OpCode[][] { OneByteCode, TwoByteCode })
+            {
+                foreach (OpCode code in table)
+                {
+                    if (code.Size > 0 && code.Name == name)
+                        return code;
+                }
+            }
+            throw new NotSupportedException("The opcode " + name + " is not in OpCodesList");
         }
     }
 }
