@@ -39,7 +39,7 @@ namespace AspectWeaver
                         XmlDocument doc1 = new XmlDocument();
                         doc1.XmlResolver = null;
                         string adviceFilePath = fileNode.InnerXml;
-                        if (!(adviceFilePath.StartsWith("\\") || adviceFilePath.IndexOf(":")>0))
+                        if (!(adviceFilePath.StartsWith(Path.DirectorySeparatorChar) || adviceFilePath.IndexOf(":")>0))
                         {
                             adviceFilePath = MainClass.WorkDir + adviceFilePath;
                         }
@@ -73,10 +73,10 @@ namespace AspectWeaver
                     ilmlDoc.XmlResolver = null;
                     if (assemblyNode.Attributes["path"].InnerXml.Length > 0)
                     {
-                        string ilmlPath = MainClass.WorkDir + MainClass.TEMP_DIR + "\\"
+                        string ilmlPath = MainClass.WorkDir + MainClass.TEMP_DIR + Path.DirectorySeparatorChar
                             + assemblyNode.Attributes["uniqueName"].InnerXml + ".ilml.xml";
                         string assemblyPath = assemblyNode.Attributes["path"].InnerXml;
-                        if (!(assemblyPath.StartsWith("\\") || assemblyPath.IndexOf(":")>0))
+                        if (!(assemblyPath.StartsWith(Path.DirectorySeparatorChar) || assemblyPath.IndexOf(":")>0))
                         {
                             assemblyPath = MainClass.WorkDir + assemblyPath;
                         }

@@ -40,11 +40,11 @@ namespace AspectWeaver
 			{
 				if (Path.GetDirectoryName(args[0]) == "")
 				{
-					WorkDir = ".\\";
+					WorkDir = "." + Path.DirectorySeparatorChar;
 				}
 				else
 				{
-					WorkDir = Path.GetDirectoryName(args[0]).TrimEnd(new char[] {'\\'}) + "\\";
+					WorkDir = Path.GetDirectoryName(args[0]).TrimEnd(new char[] {Path.DirectorySeparatorChar}) + Path.DirectorySeparatorChar;
 				}
 
 				ConfigurationVerifier verifier = new ConfigurationVerifier(args[0]);
@@ -54,13 +54,13 @@ namespace AspectWeaver
 				if(docConfig != null)
 				{
 					BaseAssemblyPath = docConfig.SelectSingleNode("//BaseAssembly").InnerXml;
-					if (!(BaseAssemblyPath.StartsWith("\\") || BaseAssemblyPath.IndexOf(":")>0))
+					if (!(BaseAssemblyPath.StartsWith(Path.DirectorySeparatorChar) || BaseAssemblyPath.IndexOf(":")>0))
 					{
 						BaseAssemblyPath = WorkDir + BaseAssemblyPath;
 					}
 
 					OutputAssemblyPath = docConfig.SelectSingleNode("//OutputAssembly").InnerXml;
-					if (!(OutputAssemblyPath.StartsWith("\\") || OutputAssemblyPath.IndexOf(":")>0))
+					if (!(OutputAssemblyPath.StartsWith(Path.DirectorySeparatorChar) || OutputAssemblyPath.IndexOf(":")>0))
 					{
 						OutputAssemblyPath = WorkDir + OutputAssemblyPath;
 					}
@@ -74,7 +74,7 @@ namespace AspectWeaver
 						foreach(XmlNode assemblyNode in aspectAssemblies)
 						{
 							AspectAssemblyPaths[i] = assemblyNode.Attributes["path"].InnerXml;
-							if (!(AspectAssemblyPaths[i].StartsWith("\\") || AspectAssemblyPaths[i].IndexOf(":")>0))
+							if (!(AspectAssemblyPaths[i].StartsWith(Path.DirectorySeparatorChar) || AspectAssemblyPaths[i].IndexOf(":")>0))
 							{
 								AspectAssemblyPaths[i] = WorkDir + AspectAssemblyPaths[i];
 							}
