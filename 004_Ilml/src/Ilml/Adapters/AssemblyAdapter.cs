@@ -40,11 +40,12 @@ namespace Ilml.Adapters {
 			foreach (RCustomAttrib custom in asm.GetCustomAttributes (false)) {
 				AttributeAdapter.Instance.ToXml (custom, writer);
 			}
-			foreach (RModule m in asm.GetModules ()) {
+			RModule[] modules = asm.GetModules ();
+			foreach (RModule m in modules) {
 				ModuleAdapter.Instance.ToXml (m, writer);
 			}
 			// After the modules: reading their signatures tells which outside types are value types
-			foreach (RModule m in asm.GetModules ()) {
+			foreach (RModule m in modules) {
 				foreach (RType t in m.GetTypeReferences ()) {
 					TypeAdapter.Instance.ReferenceToXml (t, writer);
 				}
