@@ -69,7 +69,9 @@ namespace AspectWeaver.Tests
         {
             IIlmlParser parser = IlmlParserFactory.GetParser();
             FileInfo output = new FileInfo(Path.Combine(Tools.TempDir(), "RoundTripLib.dll"));
-            parser.Assemble(parser.Disassemble(new FileInfo(Tools.Bin("RoundTripLib", "RoundTripLib.dll"))), output);
+            XmlDocument ilml = Tools.Disassemble(Tools.Bin("RoundTripLib", "RoundTripLib.dll"));
+            Assert.NotNull(ilml.SelectSingleNode("//Constructor[@isRTSpecialName='True'][@isHasSecurity='True']"));
+            parser.Assemble(ilml, output);
 
             Type handlers = Tools.LoadType(output.FullName, "RoundTripLib.Handlers");
             Assert.Equal("try,catch,finally", Tools.Invoke(handlers, "TryCatchFinally", 0));

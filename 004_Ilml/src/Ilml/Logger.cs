@@ -58,6 +58,7 @@ namespace Ilml
 					m_weaveDoc = new XmlDocument();
 					m_weaveDocRoot = m_weaveDoc.CreateElement("WeaveLog");
 					m_weaveDoc.AppendChild(m_weaveDocRoot);
+					m_weaveElementsCache.Clear();
 				}
 					
 				m_logWeaving = value;

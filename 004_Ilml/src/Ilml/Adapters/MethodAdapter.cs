@@ -89,10 +89,9 @@ namespace Ilml.Adapters {
 			writer.WriteAttributeString ("isUnmanagedExport", "", bTrue.ToString());
 			bTrue = ((int)m.Attributes &0x1000) == 0x1000;
 			writer.WriteAttributeString ("isRTSpecialName", "", bTrue.ToString());
-			iMASK = (int)m.Attributes &0xD000;
-			bTrue = iMASK == 0x4000;
+			bTrue = ((int)m.Attributes &0x4000) == 0x4000;
 			writer.WriteAttributeString ("isHasSecurity", "", bTrue.ToString());
-			bTrue = iMASK == 0x8000;
+			bTrue = ((int)m.Attributes &0x8000) == 0x8000;
 			writer.WriteAttributeString ("isRequireSecObject", "", bTrue.ToString());
 			// MethodImplementationFlags
 			iMASK = (int)m.MethodImplementationFlags &0x0003;
