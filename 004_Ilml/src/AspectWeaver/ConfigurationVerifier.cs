@@ -36,22 +36,22 @@ namespace AspectWeaver
                 {
                     foreach (XmlNode fileNode in fileList)
                     {
-                        XmlDocument doc1 = new XmlDocument();
-                        doc1.XmlResolver = null;
+                        XmlDocument adviceDoc = new XmlDocument();
+                        adviceDoc.XmlResolver = null;
                         string adviceFilePath = fileNode.InnerXml;
                         if (!(adviceFilePath.StartsWith(Path.DirectorySeparatorChar) || adviceFilePath.IndexOf(":")>0))
                         {
                             adviceFilePath = MainClass.WorkDir + adviceFilePath;
                         }
 
-                        doc1.Load(adviceFilePath);
+                        adviceDoc.Load(adviceFilePath);
                         
-                        foreach (XmlNode node in doc1.SelectNodes("/Advices/*"))
+                        foreach (XmlNode node in adviceDoc.SelectNodes("/Advices/*"))
                         {
-                            XmlNode newAnodeNode = doc.CreateElement(node.Name);
-                            newAnodeNode.InnerXml = node.InnerXml;
+                            XmlNode newAdviceNode = doc.CreateElement(node.Name);
+                            newAdviceNode.InnerXml = node.InnerXml;
 
-                            AdviceNode.AppendChild(newAnodeNode);
+                            AdviceNode.AppendChild(newAdviceNode);
                         }
                     }
 

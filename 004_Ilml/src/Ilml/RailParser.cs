@@ -13,7 +13,7 @@ namespace Ilml
 	/// </summary>
 	class RailParser : IIlmlParser
 	{
-		#region IIlmlParse Members
+		#region IIlmlParser Members
 
 		public void Disassemble(FileInfo input, FileInfo output)
 		{

@@ -215,14 +215,14 @@ namespace Ilml.Adapters {
 			// Method Body
 			int bodySize = nav.Select (InstructionAdapter.Instance.TagName).Count;
 			if (bodySize > 0) {
-				CodeTree t2 = new CodeTreeXml (nav);
+				CodeTree tree = new CodeTreeXml (nav);
 				MethodBody body = m.DefineMethodBody ();
 				// Locals
 				i = nav.Select (LocalAdapter.Instance.TagName);
 				while (i.MoveNext ()) {
 					LocalAdapter.Instance.FromXml (body, i.Current);
 				}
-				for (CodeNode c = t2.Root; c != null; c = c.Next) {
+				for (CodeNode c = tree.Root; c != null; c = c.Next) {
 					if (c is CodeNodeInstruction) {
 						InstructionAdapter.Instance.FromXml (body, (CodeNodeInstruction)c);
 					} else if (c is CodeNodeException) {

@@ -36,9 +36,8 @@ namespace Ilml.Adapters {
 			foreach (RCustomAttrib custom in m.GetCustomAttributes (false)) {
 				AttributeAdapter.Instance.ToXml (custom, writer);
 			}
-			foreach (RType t in m.GetTypes ()) {
-				RTypeDef type = (RTypeDef)t;
-				TypeAdapter.Instance.ToXml (type, writer);
+			foreach (RTypeDef t in m.GetTypes ()) {
+				TypeAdapter.Instance.ToXml (t, writer);
 			}
 			writer.WriteEndElement ();
 		}
