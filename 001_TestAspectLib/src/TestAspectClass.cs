@@ -107,18 +107,18 @@ namespace TestAspectLib
 
         #endregion
 
-        #region ASpects to test custom introduce attribute.
+        #region Aspects to test custom introduce attribute.
 
         [Introduce("//Type[@name='TestClass']")]
-        public void MethodToBeIntrodcuedByCustomAttribute() { }
+        public void MethodToBeIntroducedByCustomAttribute() { }
 
         #endregion
 
         #region Aspects to test the API GetContextInfo and GetArguments.
 
-        [BeforeMethodCall("//Method[@name='MethodToBeTestedGetContextInfoAndGetArgumments']")]
-        [InlineAtStart("//Method[@name='MethodToBeTestedGetContextInfoAndGetArgumments']")]
-        public void CodeToTestGetContextInfoAndGetArgumments()
+        [BeforeMethodCall("//Method[@name='MethodToBeTestedGetContextInfoAndGetArguments']")]
+        [InlineAtStart("//Method[@name='MethodToBeTestedGetContextInfoAndGetArguments']")]
+        public void CodeToTestGetContextInfoAndGetArguments()
         {
             string methodInfoString = Aspect.GetContextInfo();
             System.Console.Write(methodInfoString + "\n\n");

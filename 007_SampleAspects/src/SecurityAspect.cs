@@ -7,7 +7,7 @@ namespace SampleAspects
     public class SecurityAspect : Aspect
     {
         [InlineAtStart("//Type[@fullName = 'SampleApp.Logic.Account']/Method[@name = 'Login']")]
-        public void CodeForAdditionalSecurityCheckForAccoutLogin()
+        public void CodeForAdditionalSecurityCheckForAccountLogin()
         {
             Console.Write("Checked addtional security for account login ok!\n");
         }

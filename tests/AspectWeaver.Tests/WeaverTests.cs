@@ -9,7 +9,7 @@ namespace AspectWeaver.Tests
     // TestAspectLib woven into TestLib by the built AspectWeaver, as a user runs it.
     public class WeaverTests
     {
-        private const string Tested = "System.Void TestLib.TestClass::MethodToBeTestedGetContextInfoAndGetArgumments(System.Object,System.String,System.Int32)";
+        private const string Tested = "System.Void TestLib.TestClass::MethodToBeTestedGetContextInfoAndGetArguments(System.Object,System.String,System.Int32)";
 
         private const string AdviceFile = @"<Advices>
   <BeforeConstructorCall><Pointcut targetXPath=""//Type[@name='TestClass']/Constructor"" /><Code aspectAssemblyUniqueName=""TestAspectLib"" aspectXPath=""//Method[@name='CodeBeforeConstructorCall']"" /></BeforeConstructorCall>
@@ -55,18 +55,18 @@ namespace AspectWeaver.Tests
             Assert.NotNull(ilml.SelectSingleNode("//Module/Type[@fullName='TestAspectLib.ClassToBeIntroducedByCustomAttribute']"));
             XmlNode testClass = ilml.SelectSingleNode("//Type[@name='TestClass']");
             Assert.NotNull(testClass.SelectSingleNode("Field[@signature='System.String TestLib.TestClass::fieldToBeIntroducedByCustomAttribute']"));
-            Assert.NotNull(testClass.SelectSingleNode("Method[@signature='System.Void TestLib.TestClass::MethodToBeIntrodcuedByCustomAttribute()']"));
+            Assert.NotNull(testClass.SelectSingleNode("Method[@signature='System.Void TestLib.TestClass::MethodToBeIntroducedByCustomAttribute()']"));
 
             XmlNodeList calls = testClass.SelectNodes("Method/Instruction[@operand='System.String TestLib.TestClass::TestStaticMethod(System.String)']");
             Assert.Equal(5, calls.Count);
             foreach (XmlNode call in calls)
                 Assert.NotNull(call.SelectSingleNode("preceding-sibling::Instruction[position() <= 5][@operand='CodeBeforeMethodCall']"));
 
-            string tested = Code(testClass, "MethodToBeTestedGetContextInfoAndGetArgumments");
+            string tested = Code(testClass, "MethodToBeTestedGetContextInfoAndGetArguments");
             Assert.StartsWith("nop;ldstr " + Tested + ";", tested);
             Assert.Contains("ldc.i4 3;newarr System.Object;", tested);
-            string testing = Code(testClass, "MethodToTestGetContextInfoAndGetArgumments");
-            int context = testing.IndexOf("ldstr System.Void TestLib.TestClass::MethodToTestGetContextInfoAndGetArgumments();");
+            string testing = Code(testClass, "MethodToTestGetContextInfoAndGetArguments");
+            int context = testing.IndexOf("ldstr System.Void TestLib.TestClass::MethodToTestGetContextInfoAndGetArguments();");
             int arguments = testing.IndexOf("ldc.i4 0;newarr System.Object;");
             Assert.True(0 <= context && context < arguments && arguments < testing.IndexOf("call " + Tested), testing);
         }

@@ -52,15 +52,15 @@ namespace TestLib
             }
         }
 
-        public void MethodToBeTestedGetContextInfoAndGetArgumments(
+        public void MethodToBeTestedGetContextInfoAndGetArguments(
           object p1, string p2, int p3 )
         {
             TestStaticMethod( "p1" );
         }
 
-        public void MethodToTestGetContextInfoAndGetArgumments()
+        public void MethodToTestGetContextInfoAndGetArguments()
         {
-            MethodToBeTestedGetContextInfoAndGetArgumments( "p1", "p2",
+            MethodToBeTestedGetContextInfoAndGetArguments( "p1", "p2",
               MethodUsedToTestMethodBeforeAfterCall() );
         }
 
