@@ -32,7 +32,7 @@ namespace AspectWeaver.Tests
             try
             {
                 // The README's weave command, whose configuration writes the woven SampleApp.Logic beside SampleApp
-                Tools.Run(Tools.TempDir(), Tools.Bin("AspectWeaver", "AspectWeaver.dll"), Path.Combine(Tools.Root, "003_SampleApp", "AspectWeaverConfiguration.xml"));
+                Tools.Run(Tools.TempDir(), Tools.Bin("AspectWeaver", "AspectWeaver.dll"), Path.Combine(Tools.Root, "SampleApp", "AspectWeaverConfiguration.xml"));
                 woven = Tools.Run(Tools.Root, app);
             }
             finally
