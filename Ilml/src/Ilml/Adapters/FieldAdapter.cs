@@ -20,12 +20,17 @@ namespace Ilml.Adapters {
 		#region Data Members
 		private IDictionary m_fields;
 		private static readonly Flag[] Flags = {
-			new Flag ("isPrivateScope", 0x7, 0x0), new Flag ("isPrivate", 0x7, 0x1),
-			new Flag ("isFamANDAssem", 0x7, 0x2), new Flag ("isAssembly", 0x7, 0x3),
-			new Flag ("isFamily", 0x7, 0x4), new Flag ("isFamORAssem", 0x7, 0x5),
-			new Flag ("isPublic", 0x7, 0x6), new Flag ("isStatic", 0x10), new Flag ("isInitOnly", 0x20),
-			new Flag ("isLiteral", 0x40), new Flag ("isNotSerialized", 0x80), new Flag ("isSpecialName", 0x200),
-			new Flag ("isPinvokeImpl", 0x2000), new Flag ("isRTSpecialName", 0x400)
+			new Flag ("isPrivateScope", FieldAttributes.FieldAccessMask, FieldAttributes.PrivateScope),
+			new Flag ("isPrivate", FieldAttributes.FieldAccessMask, FieldAttributes.Private),
+			new Flag ("isFamANDAssem", FieldAttributes.FieldAccessMask, FieldAttributes.FamANDAssem),
+			new Flag ("isAssembly", FieldAttributes.FieldAccessMask, FieldAttributes.Assembly),
+			new Flag ("isFamily", FieldAttributes.FieldAccessMask, FieldAttributes.Family),
+			new Flag ("isFamORAssem", FieldAttributes.FieldAccessMask, FieldAttributes.FamORAssem),
+			new Flag ("isPublic", FieldAttributes.FieldAccessMask, FieldAttributes.Public),
+			new Flag ("isStatic", FieldAttributes.Static), new Flag ("isInitOnly", FieldAttributes.InitOnly),
+			new Flag ("isLiteral", FieldAttributes.Literal), new Flag ("isNotSerialized", FieldAttributes.NotSerialized),
+			new Flag ("isSpecialName", FieldAttributes.SpecialName), new Flag ("isPinvokeImpl", FieldAttributes.PinvokeImpl),
+			new Flag ("isRTSpecialName", FieldAttributes.RTSpecialName)
 		};
 		#endregion
 

@@ -17,8 +17,9 @@ namespace Ilml.Adapters {
 
 		#region Data Members
 		private static readonly Flag[] Flags = {
-			new Flag ("isIn", 0x1), new Flag ("isOut", 0x2), new Flag ("isLcid", 0x4),
-			new Flag ("isRetval", 0x8), new Flag ("isOptional", 0x10)
+			new Flag ("isIn", ParameterAttributes.In), new Flag ("isOut", ParameterAttributes.Out),
+			new Flag ("isLcid", ParameterAttributes.Lcid), new Flag ("isRetval", ParameterAttributes.Retval),
+			new Flag ("isOptional", ParameterAttributes.Optional)
 		};
 		#endregion
 

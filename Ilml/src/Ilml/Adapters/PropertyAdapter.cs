@@ -17,7 +17,7 @@ namespace Ilml.Adapters {
 
 		#region Data Members
 		private static readonly Flag[] Flags = {
-			new Flag ("isSpecialName", 0x200), new Flag ("isRTSpecialName", 0x400)
+			new Flag ("isSpecialName", PropertyAttributes.SpecialName), new Flag ("isRTSpecialName", PropertyAttributes.RTSpecialName)
 		};
 		#endregion
 

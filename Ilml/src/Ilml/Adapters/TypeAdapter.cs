@@ -21,17 +21,25 @@ namespace Ilml.Adapters {
 		public const string ReferenceTagName = "TypeReference";
 		private IDictionary m_types;
 		private static readonly Flag[] Flags = {
-			new Flag ("isNotPublic", 0x7, 0x0), new Flag ("isPublic", 0x7, 0x1),
-			new Flag ("isNestedPublic", 0x7, 0x2), new Flag ("isNestedPrivate", 0x7, 0x3),
-			new Flag ("isNestedFamily", 0x7, 0x4), new Flag ("isNestedAssembly", 0x7, 0x5),
-			new Flag ("isNestedFamANDAssem", 0x7, 0x6), new Flag ("isNestedFamORAssem", 0x7, 0x7),
-			new Flag ("isAutoLayout", 0x18, 0x0), new Flag ("isSequentialLayout", 0x18, 0x8),
-			new Flag ("isExplicitLayout", 0x18, 0x10), new Flag ("isInterface", 0x20),
-			new Flag ("isAbstract", 0x80), new Flag ("isSealed", 0x100), new Flag ("isSpecialName", 0x400),
-			new Flag ("isRTSpecialName", 0x800), new Flag ("isImport", 0x1000), new Flag ("isSerializable", 0x2000),
-			new Flag ("isAnsiClass", 0x30000, 0x0), new Flag ("isUnicodeClass", 0x30000, 0x10000),
-			new Flag ("isAutoClass", 0x30000, 0x20000), new Flag ("isHasSecurity", 0x40000),
-			new Flag ("isBeforeFieldInit", 0x100000)
+			new Flag ("isNotPublic", TypeAttributes.VisibilityMask, TypeAttributes.NotPublic),
+			new Flag ("isPublic", TypeAttributes.VisibilityMask, TypeAttributes.Public),
+			new Flag ("isNestedPublic", TypeAttributes.VisibilityMask, TypeAttributes.NestedPublic),
+			new Flag ("isNestedPrivate", TypeAttributes.VisibilityMask, TypeAttributes.NestedPrivate),
+			new Flag ("isNestedFamily", TypeAttributes.VisibilityMask, TypeAttributes.NestedFamily),
+			new Flag ("isNestedAssembly", TypeAttributes.VisibilityMask, TypeAttributes.NestedAssembly),
+			new Flag ("isNestedFamANDAssem", TypeAttributes.VisibilityMask, TypeAttributes.NestedFamANDAssem),
+			new Flag ("isNestedFamORAssem", TypeAttributes.VisibilityMask, TypeAttributes.NestedFamORAssem),
+			new Flag ("isAutoLayout", TypeAttributes.LayoutMask, TypeAttributes.AutoLayout),
+			new Flag ("isSequentialLayout", TypeAttributes.LayoutMask, TypeAttributes.SequentialLayout),
+			new Flag ("isExplicitLayout", TypeAttributes.LayoutMask, TypeAttributes.ExplicitLayout),
+			new Flag ("isInterface", TypeAttributes.Interface), new Flag ("isAbstract", TypeAttributes.Abstract),
+			new Flag ("isSealed", TypeAttributes.Sealed), new Flag ("isSpecialName", TypeAttributes.SpecialName),
+			new Flag ("isRTSpecialName", TypeAttributes.RTSpecialName), new Flag ("isImport", TypeAttributes.Import),
+			new Flag ("isSerializable", TypeAttributes.Serializable),
+			new Flag ("isAnsiClass", TypeAttributes.StringFormatMask, TypeAttributes.AnsiClass),
+			new Flag ("isUnicodeClass", TypeAttributes.StringFormatMask, TypeAttributes.UnicodeClass),
+			new Flag ("isAutoClass", TypeAttributes.StringFormatMask, TypeAttributes.AutoClass),
+			new Flag ("isHasSecurity", TypeAttributes.HasSecurity), new Flag ("isBeforeFieldInit", TypeAttributes.BeforeFieldInit)
 		};
 		#endregion
 

@@ -78,13 +78,13 @@ namespace Ilml.Adapters {
 		public readonly int Mask;
 		public readonly int Value;
 
-		public Flag (string name, int mask, int value) {
+		public Flag (string name, IConvertible mask, IConvertible value) {
 			Name = name;
-			Mask = mask;
-			Value = value;
+			Mask = Convert.ToInt32 (mask);
+			Value = Convert.ToInt32 (value);
 		}
 
-		public Flag (string name, int value) : this (name, value, value) {
+		public Flag (string name, IConvertible value) : this (name, value, value) {
 		}
 	}
 }
